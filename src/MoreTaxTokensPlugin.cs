@@ -518,6 +518,7 @@ namespace MoreTaxTokensSimple
             try
             {
                 if (!IsCurrencyPullEffective()) return;
+                SyncHostRoomSettingsIfNeeded();
                 if (!SemiFunc.RunIsShop()) return;
                 if (GetCosmeticTokenCount() > 0) return;
                 if (ReadShopState(__instance) != _shopStateIdle) return;
