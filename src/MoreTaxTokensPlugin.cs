@@ -251,12 +251,13 @@ namespace MoreTaxTokensSimple
             int give = (int)Math.Min(needed, remainingBudget);
             if (give <= 0) return;
 
+            // The run currency is counted in K, like the pull's costs.
             int oldCurrency = SemiFunc.StatGetRunCurrency();
-            SemiFunc.StatSetRunCurrency(oldCurrency + give);
+            SemiFunc.StatSetRunCurrency(oldCurrency + give / 1000);
             _currencyGrantedThisCycle += give;
             _currencyAlreadyAddedThisCycle = true;
 
-            Log.LogInfo($"折现 {extra} 个 x {perBox}K = {give} | {oldCurrency} -> {oldCurrency + give} | 本关累计 {_currencyGrantedThisCycle}/{cap}（{(SemiFunc.Rarity)rarityInt}）");
+            Log.LogInfo($"折现 {extra} 个 x {perBox}K = {give} | {oldCurrency}K -> {oldCurrency + give / 1000}K | 本关累计 {_currencyGrantedThisCycle}/{cap}（{(SemiFunc.Rarity)rarityInt}）");
         }
 
         /// <summary>

@@ -89,17 +89,17 @@ public class PluginTests : IDisposable
 
         Play("box 3");
 
-        Assert.Equal(2 * 15000, Money);
+        Assert.Equal(2 * 15, Money);
     }
 
     [Fact]
     public void MoneyIsCappedAndPaidOncePerLevel()
     {
         Play("box 2", "box 3");
-        Assert.Equal(50000, Money);
+        Assert.Equal(50, Money);
 
         Play("level", "box 1");
-        Assert.Equal(50000 + 9 * 4000, Money);
+        Assert.Equal(50 + 9 * 4, Money);
     }
 
     [Fact]
@@ -194,13 +194,13 @@ public class PluginTests : IDisposable
         (TokenMultiplier.Value, ConvertEveryBox.Value) = (3, true);
 
         Play("box 3");
-        Assert.Equal(30000, Money);
+        Assert.Equal(30, Money);
         Play("box 3");
-        Assert.Equal(50000, Money);
+        Assert.Equal(50, Money);
 
         ConvertTokensToCurrency.Value = false;
         Play("level", "box 3");
-        Assert.Equal(50000, Money);
+        Assert.Equal(50, Money);
         Assert.Equal(9, game.HostMeta.CosmeticTokens.Count);
     }
 
