@@ -519,8 +519,8 @@ namespace MoreTaxTokensSimple
             try
             {
                 if (!IsCurrencyPullEffective()) return;
-                SyncHostRoomSettingsIfNeeded();
                 if (!SemiFunc.RunIsShop()) return;
+                SyncHostRoomSettingsIfNeeded();
                 if (GetCosmeticTokenCount() > 0) return;
                 if (ReadShopState(__instance) != _shopStateIdle) return;
                 if (ReadInteractingPlayer(__instance) != null) return;
