@@ -40,8 +40,8 @@ namespace MoreTaxTokensSimple
         private static MethodInfo CosmeticTokenUiSetupMethod;
         private static MethodInfo MetaManagerSaveMethod;
 
-        private static int _currencyGrantedThisCycle = 0;
-        private static bool _currencyAlreadyAddedThisCycle = false;
+        private static int _currencyGrantedThisLevel = 0;
+        private static bool _currencyAlreadyAddedThisLevel = false;
         private static bool _warnedMissingTokenField = false;
         private static bool _warnedBadRarity = false;
 
@@ -110,10 +110,10 @@ namespace MoreTaxTokensSimple
 
             try
             {
-                var endMethod = AccessTools.Method(typeof(RunManager), "ChangeLevel");
-                if (endMethod != null)
+                var changeLevelMethod = AccessTools.Method(typeof(RunManager), "ChangeLevel");
+                if (changeLevelMethod != null)
                 {
-                    harmony.Patch(endMethod, prefix: new HarmonyMethod(typeof(MoreTaxTokensPlugin), nameof(ChangeLevelPrefix)));
+                    harmony.Patch(changeLevelMethod, prefix: new HarmonyMethod(typeof(MoreTaxTokensPlugin), nameof(ChangeLevelPrefix)));
                     Log.LogInfo("Prefix 补丁成功: RunManager.ChangeLevel");
                 }
                 else
@@ -150,8 +150,8 @@ namespace MoreTaxTokensSimple
         /// </summary>
         private static void ChangeLevelPrefix()
         {
-            _currencyAlreadyAddedThisCycle = false;
-            _currencyGrantedThisCycle = 0;
+            _currencyAlreadyAddedThisLevel = false;
+            _currencyGrantedThisLevel = 0;
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace MoreTaxTokensSimple
                     TryGrantCurrency(__instance, rarityInt, multiplier);
 
                 if (VerboseLog != null && VerboseLog.Value)
-                    Log.LogInfo($"主机倍率 x{multiplier} | 代币 +{multiplier}（{(SemiFunc.Rarity)rarityInt}）| 本关累计折现 {_currencyGrantedThisCycle}/{(MaxCurrencyBonus == null ? 0 : MaxCurrencyBonus.Value)}");
+                    Log.LogInfo($"主机倍率 x{multiplier} | 代币 +{multiplier}（{(SemiFunc.Rarity)rarityInt}）| 本关累计折现 {_currencyGrantedThisLevel}/{(MaxCurrencyBonus == null ? 0 : MaxCurrencyBonus.Value)}");
 
                 // The original method was skipped, so the token UI refresh and the save are done
                 // here instead.
@@ -233,12 +233,12 @@ namespace MoreTaxTokensSimple
             bool everyBox = ConvertEveryBox != null && ConvertEveryBox.Value;
             // In once-per-level mode, only the first grant that actually paid out counts. The flag
             // is set only after a payout above zero.
-            if (!everyBox && _currencyAlreadyAddedThisCycle) return;
+            if (!everyBox && _currencyAlreadyAddedThisLevel) return;
 
             int perBox = CURRENCY_PER_RARITY_K[rarityInt];
             // Example: multiplier 10 on rarity 2 gives 9 × 10 × 1000 = 90000.
             long needed = (long)extra * (long)perBox * 1000L;
-            int remainingBudget = cap - _currencyGrantedThisCycle;
+            int remainingBudget = cap - _currencyGrantedThisLevel;
             if (remainingBudget <= 0)
             {
                 if (VerboseLog != null && VerboseLog.Value)
@@ -254,10 +254,10 @@ namespace MoreTaxTokensSimple
             // The run currency is counted in K, like the pull's costs.
             int oldCurrency = SemiFunc.StatGetRunCurrency();
             SemiFunc.StatSetRunCurrency(oldCurrency + give / 1000);
-            _currencyGrantedThisCycle += give;
-            _currencyAlreadyAddedThisCycle = true;
+            _currencyGrantedThisLevel += give;
+            _currencyAlreadyAddedThisLevel = true;
 
-            Log.LogInfo($"折现 {extra} 个 x {perBox}K = {give} | {oldCurrency}K -> {oldCurrency + give / 1000}K | 本关累计 {_currencyGrantedThisCycle}/{cap}（{(SemiFunc.Rarity)rarityInt}）");
+            Log.LogInfo($"折现 {extra} 个 x {perBox}K = {give} | {oldCurrency}K -> {oldCurrency + give / 1000}K | 本关累计 {_currencyGrantedThisLevel}/{cap}（{(SemiFunc.Rarity)rarityInt}）");
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace MoreTaxTokensSimple
         private static float _currencyPullPlayerExpireTime;
         private static string _lastSyncedSettings = string.Empty;
         private static Dictionary<string, int> _pullCountDict = new Dictionary<string, int>();
-        private static bool _externalCaTDetected;
+        private static bool _externalCurrencyAsTokenDetected;
 
         private void BindCurrencyPullConfig()
         {
@@ -387,7 +387,7 @@ namespace MoreTaxTokensSimple
             }
             if (ExternalCurrencyAsTokenLoaded())
             {
-                _externalCaTDetected = true;
+                _externalCurrencyAsTokenDetected = true;
                 Log.LogWarning("检测到外部 CurrencyAsToken 已安装，本模组的金币抽奖自动停用（避免双重补丁）。");
                 return;
             }
@@ -736,7 +736,7 @@ namespace MoreTaxTokensSimple
         /// </summary>
         private static bool IsCurrencyPullEffective()
         {
-            if (_externalCaTDetected) return false;
+            if (_externalCurrencyAsTokenDetected) return false;
             if (CurrencyPullEnabled == null || !CurrencyPullEnabled.Value) return false;
             if (!SemiFunc.IsMultiplayer()) return true;
             if (!PhotonNetwork.InRoom) return false;
@@ -796,12 +796,12 @@ namespace MoreTaxTokensSimple
             return TryGetRoomInt(RoomKeyMax, CurrencyPullMaxCost.Value);
         }
 
-        private static int GetEffectiveWeight(int roomFallbackIndex, ConfigEntry<int> cfg)
+        private static int GetEffectiveWeight(int rarityIndex, ConfigEntry<int> cfg)
         {
             // Index order is 0 common, 1 uncommon, 2 rare, 3 ultra, matching the rarity ordinals
             // GetRandomRarity returns. An index outside 0 to 3 throws.
             string[] keys = { RoomKeyCommon, RoomKeyUncommon, RoomKeyRare, RoomKeyUltra };
-            string key = keys[roomFallbackIndex];
+            string key = keys[rarityIndex];
             if (!IsHostAuthority()) return cfg.Value;
             return TryGetRoomInt(key, cfg.Value);
         }

@@ -170,7 +170,7 @@ public class PluginTests : IDisposable
         finally
         {
             Chainloader.PluginInfos.Remove("someone.CurrencyAsTokenPlus");
-            typeof(MoreTaxTokensPlugin).GetField("_externalCaTDetected", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(MoreTaxTokensPlugin).GetField("_externalCurrencyAsTokenDetected", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
     }
 
