@@ -237,7 +237,7 @@ namespace MoreTaxTokensSimple
 
             int perBox = CURRENCY_PER_RARITY_K[rarityInt];
             // Example: multiplier 10 on rarity 2 gives 9 × 10 × 1000 = 90000.
-            long needed = (long)extra * (long)perBox * 1000L;
+            long needed = (long)extra * perBox * 1000L;
             int remainingBudget = cap - _currencyGrantedThisLevel;
             if (remainingBudget <= 0)
             {
@@ -870,8 +870,8 @@ namespace MoreTaxTokensSimple
         private static void IncrementPullCount()
         {
             EnsurePullCountDictRegistered();
-            int cur; int newVal = _pullCountDict.TryGetValue("pullCount", out cur) ? cur : 0;
-            _pullCountDict["pullCount"] = newVal + 1;
+            int cur;
+            _pullCountDict["pullCount"] = (_pullCountDict.TryGetValue("pullCount", out cur) ? cur : 0) + 1;
         }
 
         private static void SaveProgressIfPossible()
